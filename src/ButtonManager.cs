@@ -8,6 +8,37 @@ using TheraBytes.BetterUi;
 using TMPro;
 using System.Collections.Generic;
 
+/// <summary>
+/// Switches between the device and history groups and holds the patient photo images
+/// </summary>
+public class ButtonManager : MonoBehaviour
+{
+    public static ButtonManager instance;
+
+    public GameObject GroupDevice;
+    public GameObject GroupHistory;
+
+    public GameObject ImageOfPatient640x480;
+    public GameObject ImageOfPatient640x480b;
+
+    public Image drawImage640x480;
+    public Image drawImage640x480b;
+
+    void Awake()
+    {
+        instance = this;
+    }
+
+    public void Button_HistoryClicked()
+    {
+        GroupHistory.SetActive(true);
+        GroupDevice.SetActive(false);
+    }
+
+} //end class
+
+
+
 public class LogFileManager : MonoBehaviour
 {
     public static LogFileManager instance;
@@ -563,6 +594,28 @@ public partial class TreatmentsManager : MonoBehaviour
         }
 
         Debug.Log("Upload successful.");
+    }
+
+
+    static void FTP_CreateFolder(string server, string username, string password, string folder)
+    {
+        FtpWebRequest request = (FtpWebRequest)WebRequest.Create("ftp://" + server + "/" + folder);
+        request.Credentials = new NetworkCredential(username, password);
+        request.KeepAlive = false;
+        request.Method = WebRequestMethods.Ftp.MakeDirectory;
+        try
+        {
+            request.GetResponse().Close();
+        }
+        catch (WebException ex)
+        {
+            FtpWebResponse response = ex.Response as FtpWebResponse;
+            if (response == null || response.StatusCode != FtpStatusCode.ActionNotTakenFileUnavailable)
+            {
+                throw;
+            }
+            response.Close();  //550, folder already there
+        }
     }
 
 
