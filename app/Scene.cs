@@ -12,6 +12,9 @@ using UnityEngine.UI;
 
 public class Scene
 {
+    /// <summary>The port of the FTP stand-in on this machine, which both FTP settings point at.</summary>
+    public const int FtpPort = 2121;
+
     public SPUPTestScriptSimple Script;
     public LogFileManager LogFile;
     public PreferencesManager Preferences;
@@ -74,6 +77,8 @@ public class Scene
             go.parent = GameObject.All.First(p => p.name == Parents[go.name]);
         }
         scene.Buttons.GroupHistory.SetActive(false);
+        scene.Treatments.SyncFtp_Server = "127.0.0.1:" + FtpPort;
+        scene.Treatments.UploadFtp_Address = "ftp://127.0.0.1:" + FtpPort + "/data";
 
         scene.Port = scene.Script.serialPort;
         scene.Port.ReadCompleteString = scene.Script.ReadCompleteString;

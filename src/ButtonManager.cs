@@ -515,6 +515,9 @@ public partial class TreatmentsManager : MonoBehaviour
 
     public Text Text_PleaseWait;
 
+    public string SyncFtp_Server = "ftp.records.example";  //patient data sync server, host[:port]
+    public string UploadFtp_Address = "ftp://ftp.uploads.example/data";  //where UploadFile puts the treatments file
+
     string PatientFolderPath = "";
     string PatientFolderPathName = "";
     string PatientFolderPathName_filename = "";
@@ -550,7 +553,7 @@ public partial class TreatmentsManager : MonoBehaviour
 
     public void UploadFile()
         {
-            string url = "ftp.uploads.example/data";
+            string url = UploadFtp_Address;
             string filePath = TreatmentsFile_PathName;
 
             using (WebClient client = new WebClient())
@@ -938,7 +941,7 @@ public partial class TreatmentsManager : MonoBehaviour
 
                 try
                 {
-                    FTP_CreateFolder("ftp.records.example", "<SYNC_FTP_USER>", "<SYNC_FTP_PASSWORD>", "PatientData");
+                    FTP_CreateFolder(SyncFtp_Server, "<SYNC_FTP_USER>", "<SYNC_FTP_PASSWORD>", "PatientData");
                     PatientTreatmentSync = 4;
                 }
                 catch
@@ -987,7 +990,7 @@ public partial class TreatmentsManager : MonoBehaviour
                             string sFileName = Path.GetFileName(folders[iCurrentFolder]);
                             string sFtpTarget = "PatientData" + "/" + sFileName;
 
-                            FTP_CreateFolder("ftp.records.example", "<SYNC_FTP_USER>", "<SYNC_FTP_PASSWORD>", sFtpTarget);
+                            FTP_CreateFolder(SyncFtp_Server, "<SYNC_FTP_USER>", "<SYNC_FTP_PASSWORD>", sFtpTarget);
 
                             string sThisFolder = LogFileManager.PathAddress + sFileName;
 
@@ -1001,7 +1004,7 @@ public partial class TreatmentsManager : MonoBehaviour
 
                             if (files.Length > 0)
                             {
-                                FTP_FileUpload(files[jCurrentFile], "ftp.records.example", "<SYNC_FTP_USER>", "<SYNC_FTP_PASSWORD>", sFtpTarget);
+                                FTP_FileUpload(files[jCurrentFile], SyncFtp_Server, "<SYNC_FTP_USER>", "<SYNC_FTP_PASSWORD>", sFtpTarget);
                                 NumFilesUploaded += 1;
 
                                 if (++jCurrentFile >= files.Length)
