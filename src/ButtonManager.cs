@@ -391,31 +391,31 @@ public class PreferencesManager : MonoBehaviour
 
                 if (currentLine.Contains("User"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         UserNum = Int32.Parse(args[1]);
                 }
 
                 if (currentLine.Contains("Duration"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         Duration = Int32.Parse(args[1]);
                 }
 
                 if (currentLine.Contains("Current"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         Current = float.Parse(args[1]);
                 }
 
                 if (currentLine.Contains("Frequency"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         Frequency = float.Parse(args[1]);
                 }
 
                 if (currentLine.Contains("Pulse Width"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         PulseWidth = float.Parse(args[1]);
                 }
             }
@@ -655,7 +655,7 @@ public partial class TreatmentsManager : MonoBehaviour
 
         if (Application.platform == RuntimePlatform.Android)
         {
-            PatientFolderPath = Application.persistentDataPath; 
+            PatientFolderPath = Application.persistentDataPath + "/"; 
         }
 
         if (Application.platform == RuntimePlatform.WindowsPlayer)
@@ -665,12 +665,12 @@ public partial class TreatmentsManager : MonoBehaviour
 
         if (Application.platform == RuntimePlatform.OSXPlayer)
         {
-            PatientFolderPath = Application.dataPath + @"\"; 
+            PatientFolderPath = Application.dataPath + "/"; 
         }
 
         string sFolderName =  "Patient_" + iPatientID.ToString("D3");
 
-        PatientFolderPathName = PatientFolderPath + sFolderName + @"\";
+        PatientFolderPathName = PatientFolderPath + sFolderName + "/";
 
         LogFileManager.LogOut("PatientFolderPathName: " + PatientFolderPathName);
 
@@ -725,37 +725,37 @@ public partial class TreatmentsManager : MonoBehaviour
 
                 if (currentLine.Contains("Date"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         TreatmentDateList.Add(args[1]);   
                 }
 
                 if (currentLine.Contains("Time"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         TreatmentTimeList.Add(args[1]);
                 }
 
                 if (currentLine.Contains("Duration"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         DurationList.Add(Int32.Parse(args[1]));
                 }
 
                 if (currentLine.Contains("Current"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         CurrentList.Add(float.Parse(args[1]));
                 }
 
                 if (currentLine.Contains("Frequency"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         FrequencyList.Add(float.Parse(args[1]));
                 }
 
                 if (currentLine.Contains("Pulse Width"))
                 {
-                    if (args.Length >= 1)
+                    if (args.Length >= 2)
                         PulseWidthList.Add(float.Parse(args[1]));
                 }
 
@@ -895,7 +895,7 @@ public partial class TreatmentsManager : MonoBehaviour
 
     void Update()
     {
-        if (++frameCounter == 10) { UpdateTreatments(); }  //let's get our treatments early
+        if (++frameCounter == 10) { GetTreatments(); }  //let's get our treatments early
 
 
         if (PatientTreatmentSync > 0)

@@ -876,8 +876,8 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
     public void Sequence_DEVICE_DATE_SYNCHRONIZE()
     {
         LogFileManager.LogOut("Sequence_DEVICE_DATE_SYNCHRONIZE()");
-        DateTime tempDateTime = DateTime.Now;
-        // The date is built from local time fields in the form year-month-dayThour:minute:second
+        DateTime tempDateTime = DateTime.UtcNow;
+        // The date is built from UTC time fields in the form year-month-dayThour:minute:second
         // followed by Z. It is sent with payload 4, DataType.Write_DeviceDateTime.
         string dateTime = tempDateTime.Year.ToString("00") + @"-" + tempDateTime.Month.ToString("00") + @"-" + tempDateTime.Day.ToString("00") + @"T" + tempDateTime.Hour.ToString("00")
             + @":" + tempDateTime.Minute.ToString("00") + @":" + tempDateTime.Second.ToString("00") + "Z";
@@ -951,8 +951,8 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
         LogFileManager.LogOut("Sequence_DEVICE_START_TREATMENT()");
         if (Flag_DeviceReady == true)
         {
-            // The patient folder is created once. Nothing here clears
-            // Flag_PatientFolderFileCreated, so later treatments in the session reuse it.
+            // The patient folder is created once per entered patient ID. Entering a patient ID
+            // clears Flag_PatientFolderFileCreated.
             if (Flag_PatientFolderFileCreated == false)
             {
                 TreatmentsManager.instance.UpdatePatientNameFolder(CurrentDevice.iPatientID);                    
@@ -979,10 +979,10 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
 
     public void Sequence_DEVICE_TREATMENT_RUNNING()
     {
-        // Formatted as seconds and tenths, so the minutes are dropped. For example, 75.4 s shows
-        // "15.4".
+        // Formatted with hours and minutes, as Text_TimeElapsed. For example, 75.4 s shows
+        // "00:01:15.4".
         TimeSpan elapsedTime = TimeSpan.FromMilliseconds(TotalMillisecondsDuration);
-        string timeStr = elapsedTime.ToString("ss\\.f");
+        string timeStr = elapsedTime.ToString(@"hh\:mm\:ss\.f");
         StatusCrawl_AddText("Treatment " + timeStr);
         if (PreSequence != Sequence)
         {
@@ -992,9 +992,9 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
         // Holds the sequence on this step, so each dispatch tick refreshes the status text until
         // the time limit is reached.
         Sequence = (int)SequenceOfEvents.DEVICE_TREATMENT_RUNNING; // loop back until treatment ends and ClickStop is clicked
-        // More than 60 000 ms of accumulated running time ends the treatment here. This happens
-        // whatever fDuration is set to: the stop command is sent and the done buttons are shown.
-        if (TotalMillisecondsDuration > 1000 * 60)
+        // Running time that reaches fDuration minutes ends the treatment here: the stop command is
+        // sent and the done buttons are shown.
+        if (TotalMillisecondsDuration >= CurrentDevice.fDuration * 60 * 1000)
         {
             Sequence = (int)SequenceOfEvents.DEVICE_STOP_TREATMENT;
             WhenDoneContainer.SetActive(true);
@@ -1234,9 +1234,9 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             float currentSeconds = (float)(TotalMillisecondsDuration/1000.0f);
             ProgressBarPercentage = currentSeconds / (totalSeconds / 100.0f); // get total seconds per percent
             Text_Percent.text = ProgressBarPercentage.ToString("##0.#") + "%";
-            // Counts down within the current minute only. At 12.3 s elapsed this shows 48, and at
-            // 72.3 s it shows 48 again.
-            int secondsLeft = 60 - elapsedTime.Seconds;
+            // Counts down the seconds left of the treatment. With fDuration 40, at 72.3 s elapsed
+            // this shows 2328.
+            int secondsLeft = (int)totalSeconds - (int)elapsedTime.TotalSeconds;
             Text_Stimulating_Stopped.text = "Stimulating " + secondsLeft.ToString();
             // The bar is only pushed when the value changes, which avoids redrawing it every
             // frame.
@@ -1684,6 +1684,7 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             if (InputNullValuesErrorFlag == false)
             {
                 Flag_PatientID_Selected = true;
+                Flag_PatientFolderFileCreated = false; // the next treatment creates this patient's folder and file
                 CurrentDevice.iPatientID = myInt;
                 {
                     // Same split as the history field. The formatted text replaces what was typed,
@@ -1781,15 +1782,17 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
         // if InputField is DeviceSerialNum
         if (str == "iDeviceSerialNum")
         {
-            // The serial number is stored even when the entry was empty, and in that case it is
-            // stored as 0.
-            CurrentDevice.iDeviceSerialNum = myInt;
-            Flag_FlashingSerialNumberFrame = false;
-            SerialNumberFlashingFrame.SetActive(false);
-            Stimulation_Container.SetActive(true);
-            go_Text_Button_Start.SetActive(true);
-            go_Text_Button_Pause.SetActive(true);
-            go_Text_Button_Stop.SetActive(true);
+            // An empty entry changes nothing.
+            if (InputNullValuesErrorFlag == false)
+            {
+                CurrentDevice.iDeviceSerialNum = myInt;
+                Flag_FlashingSerialNumberFrame = false;
+                SerialNumberFlashingFrame.SetActive(false);
+                Stimulation_Container.SetActive(true);
+                go_Text_Button_Start.SetActive(true);
+                go_Text_Button_Pause.SetActive(true);
+                go_Text_Button_Stop.SetActive(true);
+            }
         }
         theLastInputField = InputFieldToSet;
         FlagTriggerDeselectInputField = true;
@@ -1876,7 +1879,7 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
         {
             myInt = Int32.Parse(temp);
             myInt--;
-            if (myFloat < 0) { myFloat = 0.0f; }
+            if (myInt < 0) { myInt = 0; }
             InputFieldToSet.text = myInt.ToString("###0");
         }
         else
@@ -1947,8 +1950,8 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
     
     /// <summary>
     /// The first pass keeps leading hex digits and spaces up to the first other character. Its
-    /// result is written to the console and then discarded. The returned value comes only from the
-    /// fixed string below, with digits, spaces and '-' kept, so "   -10FFXXX" returns "   -10".
+    /// result is written to the console and then discarded. The returned value keeps the leading
+    /// digits, spaces and '-' of str, so "   -10FFXXX" returns "   -10".
     /// </summary>
     public string StringConversion(string str)
     {
@@ -1964,7 +1967,6 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
         if (System.Int32.TryParse(tempStr, System.Globalization.NumberStyles.HexNumber, null, out iNum))
             Console.WriteLine(string.Format("'{0}' --> '{1}' --> {2}", str, tempStr, iNum));
 
-        str = "   -10FFXXX";
         tempStr = "";
 
         foreach (char ch in str)
