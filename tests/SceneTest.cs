@@ -1,7 +1,9 @@
 // Loads the start's scene in a temporary data folder and steps its frames with a fixed step.
 using System;
 using System.IO;
+using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,7 +39,17 @@ public abstract class SceneTest : IDisposable
         RunUntil(() => Script.Sequence == (int)SPUPTestScriptSimple.SequenceOfEvents.DEVICE_READ_MEASURED_DATA);
     }
 
+    /// <summary>The physician screen with patient 12345 entered on a ready device.</summary>
+    protected void LoadReadyWithPatient()
+    {
+        LoadReady();
+        Type("SPUPTestScriptSimple.ShowPhysicianProgram");
+        Type("type iPatientID 12345");
+    }
+
     protected string Type(string line) => Scene.Command(line);
+
+    protected static string Field(string name) => GameObject.All.First(go => go.name == name).GetComponent<InputField>().text;
 
     protected static string LogText => File.ReadAllText(Path.Combine(Application.persistentDataPath, "Log.txt"));
 
