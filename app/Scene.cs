@@ -40,6 +40,12 @@ public class Scene
         ["ImageOfPatient640x480b"] = "GroupHistory", ["drawImage640x480b"] = "ImageOfPatient640x480b",
     };
 
+    // What the plain objects show that have no text of their own in the scripts.
+    static readonly Dictionary<string, string> Labels = new Dictionary<string, string>
+    {
+        ["go_Text_Button_Start"] = "Start", ["go_Text_Button_Pause"] = "Pause", ["go_Text_Button_Stop"] = "Stop", ["WhenDoneContainer"] = "Run Again | Done",
+    };
+
     /// <summary>Sets the data folders under root, builds the scene and runs every Awake.</summary>
     public static Scene Load(string root, bool manufacturing)
     {
@@ -91,6 +97,8 @@ public class Scene
     static object Create(Type type, string name)
     {
         GameObject go = new GameObject(name);
+        if (Labels.ContainsKey(name)) { go.AddComponent<Text>().text = Labels[name]; }
+        if (name.Contains("FlashingFrame") || name == "PatientIdFrameFlashing") { go.AddComponent<Image>(); }
         if (type == typeof(GameObject)) { return go; }
         Component component = (Component)Activator.CreateInstance(type);
         component.gameObject = go;
