@@ -28,14 +28,14 @@ public static class Program
         double last = 0;
         while (true)
         {
-            bool input_ended = Volatile.Read(ref ended);
+            bool inputEnded = Volatile.Read(ref ended);
             while (typed.TryDequeue(out string line))
             {
                 if (line.Trim() == "quit") { return; }
                 string output = scene.Command(line);
                 if (output != "") { Console.WriteLine(output); }
             }
-            if (input_ended) { return; }
+            if (inputEnded) { return; }
             double now = clock.Elapsed.TotalSeconds;
             Engine.Step((float)(now - last));
             last = now;

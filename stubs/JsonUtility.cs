@@ -21,8 +21,6 @@ namespace UnityEngine
             switch (value)
             {
                 case null: return "\"\"";
-                case string text: return JsonSerializer.Serialize(text);
-                case bool flag: return flag ? "true" : "false";
                 case Enum number: return Convert.ToInt64(number).ToString(CultureInfo.InvariantCulture);
                 case IFormattable number: return number.ToString(null, CultureInfo.InvariantCulture);
                 default: return JsonSerializer.Serialize(value.ToString());
