@@ -1663,14 +1663,14 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
                     int iHundredsPart = myInt - (iThousandsPart * 1000);
                     LogFileManager.sCurrentlySelectedPatientID = iThousandsPart.ToString("00") + "-" + iHundredsPart.ToString("000");
                 }
-                if (Flag_IsManufacturingApp == false)
-                {
-                    DetectAndLoadPatientJPG();
-                }
                 // A valid history ID hides the startup screen and the tab area and opens the
                 // patient history view.
                 StartupScreen.gameObject.SetActive(false);
                 ButtonManager.instance.Button_HistoryClicked();// Start viewing patient history
+                if (Flag_IsManufacturingApp == false)
+                {
+                    DetectAndLoadPatientJPG();
+                }
                 TabArea.gameObject.SetActive(false);
             }
             else

@@ -78,6 +78,8 @@ public class ScreenTests : SceneTest
     [Fact]
     public void HistoryByIdHidesTheStartupScreenAndTabsAndShowsTheHistoryGroup()
     {
+        string folder = Directory.CreateDirectory(Path.Combine(Root, "PersistentData", "PatientData", "12-345")).FullName;
+        File.WriteAllBytes(Path.Combine(folder, "Photo_12-345.jpg"), new Texture2D(64, 48).EncodeToJPG());
         LoadReady();
         Type("type iPatientID_ViewPatientHistory 12345");
         Assert.Equal(12345, Script.iPatientID_ViewPatientHistory);
@@ -86,6 +88,8 @@ public class ScreenTests : SceneTest
         Assert.False(Script.TabArea.activeSelf);
         Assert.True(Scene.Buttons.GroupHistory.activeSelf);
         Assert.False(Scene.Buttons.GroupDevice.activeSelf);
+        Texture2D photo = Scene.Buttons.drawImage640x480b.sprite.texture;
+        Assert.Equal((64, 48), (photo.width, photo.height));
     }
 
     [Fact]
