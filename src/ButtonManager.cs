@@ -962,6 +962,7 @@ public partial class TreatmentsManager : MonoBehaviour
                 try
                 {
                     folders = Directory.GetDirectories(LogFileManager.PathAddress, "*", SearchOption.AllDirectories);
+                    Array.Sort(folders, StringComparer.Ordinal);  //PatientData first, whatever order the file system lists
 
                     SetProgressBar(iCurrentFolder + 1, folders.Length);  //add 1 so bar won't complete too early
 

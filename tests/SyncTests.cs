@@ -52,6 +52,8 @@ public class SyncTests : SceneTest
         PatientFile("12-345", "Photo_12-345.jpg", "photo");
         PatientFile("12-345", "notes.txt", "notes");
         PatientFile("99-999", "session.txt", "session");
+        string sessions = Directory.CreateDirectory(Path.Combine(Root, "PersistentData", "Patient_12345")).FullName;
+        File.WriteAllText(Path.Combine(sessions, "Patient_12345_1.txt"), "treatment");
         int port = FreePort();
         using (FtpStandIn.Start(ServerRoot, port, Logins))
         {
@@ -59,7 +61,7 @@ public class SyncTests : SceneTest
             Sync();
             AssertSyncShows(new Color(0.1f, 0.75f, 0.1f), "Patient\nTreatments\nSynchronized");
             Assert.Equal(100f, Scene.Treatments.ProgressBar.BarValue);
-            Assert.Equal(3, Scene.Treatments.NumFilesUploaded);
+            Assert.Equal(4, Scene.Treatments.NumFilesUploaded);
 
             PatientFile("99-999", "later.txt", "later");
             LoadPointedAt(port);
@@ -71,6 +73,7 @@ public class SyncTests : SceneTest
         Assert.Equal("notes", File.ReadAllText(Path.Combine(patients, "12-345", "notes.txt")));
         Assert.Equal("session", File.ReadAllText(Path.Combine(patients, "99-999", "session.txt")));
         Assert.Equal("later", File.ReadAllText(Path.Combine(patients, "99-999", "later.txt")));
+        Assert.Equal("treatment", File.ReadAllText(Path.Combine(patients, "Patient_12345", "Patient_12345_1.txt")));
     }
 
     [Fact]
