@@ -1059,6 +1059,9 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
                 StatusCrawl_AddText("Request: Pause");
                 Sequence = (int)SequenceOfEvents.DEVICE_PAUSE_TREATMENT;
                 ResponseReceived = false;
+                // Payload 24 is DataType.Write_PauseTreatment. START resumes the treatment.
+                string pause_treatment = "{\"PayloadType\":24,\"Action\":\"PAUSE\"}";
+                serialPort.Write(pause_treatment);
             }
             Debug.Log("Sequence_DEVICE_PAUSE_TREATMENT() Pause clicked");
             Sequence = (int)SequenceOfEvents.DEVICE_PAUSE_TREATMENT;

@@ -1,6 +1,6 @@
 // Stand-in for the stimulation device at the far end of the serial port. It answers each
 // PayloadType from its own state: identity, firmware, its clock, its settings, and the treatment
-// records that START and STOP begin and end.
+// records that START and STOP begin and end; PAUSE holds the running one until START again.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -15,6 +15,7 @@ namespace SerialPortUtility
         {
             public DateTime Start, End;
             public float fTargetCurrent, fFrequency, fPulseWidth, fDuration;
+            public bool Paused;
         }
 
         // The keys that the device keeps from an initialize message (those with a Write_ payload).
@@ -80,7 +81,12 @@ namespace SerialPortUtility
                         Running = new Record { Start = Clock, fTargetCurrent = (float)Settings["fTargetCurrent"], fFrequency = (float)Settings["fFrequency"],
                             fPulseWidth = (float)Settings["fPulseWidth"], fDuration = (float)Settings["fDuration"] };
                     }
+                    Running.Paused = false;
                     yield return "{\"PayloadType\":21,\"Action\":\"STARTED\"}";
+                    break;
+                case 24:
+                    if (Running != null) { Running.Paused = true; }
+                    yield return "{\"PayloadType\":24,\"Action\":\"PAUSED\"}";
                     break;
                 case 23:
                     if (Running != null)

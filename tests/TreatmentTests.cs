@@ -36,6 +36,12 @@ public class TreatmentTests : SceneTest
         Seconds(2);
         Assert.Equal(paused, Script.Text_TimeElapsed.text);
         Assert.Equal("Treatment Paused", Script.Text_Status3.text);
+        Assert.True(Scene.Stimulator.Running.Paused);
+
+        Type("SPUPTestScriptSimple.Sequence_DEVICE_START_TREATMENT");
+        Seconds(1);
+        Assert.False(Scene.Stimulator.Running.Paused);
+        Assert.NotEqual(paused, Script.Text_TimeElapsed.text);
 
         Type("SPUPTestScriptSimple.Sequence_DEVICE_STOP_TREATMENT");
         Assert.Equal("Stopped", Script.Text_Stimulating_Stopped.text);
