@@ -581,9 +581,9 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
         SerialPortUtilityPro.DeviceInfo[] deviceList = SerialPortUtility.SerialPortUtilityPro.GetConnectedDeviceList(serialPort.OpenMethod);
         deviceList_NumDevices = deviceList.Length;
 
-        // One list entry is tried per pass. CurrentDevicelistNumberToTry moves past entries whose
-        // name check fails. Once it reaches the list length, the search is reported as "no
-        // devices", and the DISCONNECTED case later restarts from entry 0.
+        // One list entry is tried per pass. CurrentDevicelistNumberToTry moves past entries that
+        // fail to open or whose name check fails. Once it reaches the list length, the search is
+        // reported as "no devices", and the DISCONNECTED case later restarts from entry 0.
         if (deviceList_NumDevices == 0 || CurrentDevicelistNumberToTry >= deviceList_NumDevices)
         {
             Debug.Log("Reset Sequence");
@@ -598,8 +598,8 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
                 {
                     Debug.Log($"VendorID:{device.Vendor} DeviceName:{device.SerialNumber} PortName:{device.PortName}");
 
-                    // If the chosen entry fails to open, the sequence stays on this step and the
-                    // same entry is tried again on the next tick.
+                    // If the chosen entry fails to open, e.g. it is busy, it is passed over like a
+                    // device that does not answer, and the next pass tries the next entry.
                     if (serialPort.OpenDevice(device.Vendor, device.Product, device.SerialNumber) == true) // exit loop only when a port is found
                     {
                         LogFileManager.LogOut("Reading Port: " + device.PortName);
@@ -607,6 +607,8 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
                         Sequence_IncrementToNextFunction();
                         return;
                     }
+                    DeviceNotFound();
+                    return;
                 }
                 currentDeviceNumber++;
             }

@@ -11,6 +11,8 @@ namespace SerialPortUtility
         public static readonly List<SerialDevice> Attached = new List<SerialDevice>();
 
         public string Vendor = "0403", Product = "6001", SerialNumber = "SILENT01", PortName = "ttyUSB1";
+        /// <summary>Held open by another program, so the port cannot open it.</summary>
+        public bool Busy;
 
         public virtual IEnumerable<string> Answer(string message) => Enumerable.Empty<string>();
     }

@@ -33,7 +33,7 @@ namespace SerialPortUtility
         {
             Close();
             device = SerialDevice.Attached.FirstOrDefault(d => d.Vendor == vendor && d.Product == product && d.SerialNumber == serialNumber);
-            if (device == null) { return false; }
+            if (device == null || device.Busy) { device = null; return false; }
             SerialPortHandle = nextHandle++;
             return true;
         }

@@ -62,13 +62,15 @@ public class StartupTests : SceneTest
     }
 
     [Fact]
-    public void SearchCyclesPastASilentPortToTheStimulator()
+    public void SearchCyclesPastABusyAndASilentPortToTheStimulator()
     {
         Load();
         SerialDevice.Attached.Insert(0, new SerialDevice());
+        SerialDevice.Attached.Insert(0, new SerialDevice { SerialNumber = "BUSY01", PortName = "ttyUSB0", Busy = true });
         RunUntil(() => Script.Flag_DeviceReady);
         string log = LogText;
         Assert.Contains("DeviceNotFound()", log);
+        Assert.DoesNotContain("Reading Port: ttyUSB0", log);
         Assert.True(log.IndexOf("Reading Port: ttyUSB1") < log.IndexOf("Reading Port: ttyACM0"));
     }
 
