@@ -7,6 +7,8 @@ using UnityEngine.UI;
 using TheraBytes.BetterUi;
 using TMPro;
 using System.Collections.Generic;
+using System.Linq;
+using System.Globalization;
 
 /// <summary>
 /// Switches between the device and history groups and holds the patient photo images
@@ -382,7 +384,7 @@ public class PreferencesManager : MonoBehaviour
 
             if (null == PreferencesFile) { return; }
 
-            StreamReader SR = new StreamReader(PreferencesFile);
+            using StreamReader SR = new StreamReader(PreferencesFile);  //closed also when a value can't be parsed
             SR.BaseStream.Seek(0, SeekOrigin.Begin);
 
             while ((currentLine = SR.ReadLine()) != null)       //loop until End Of File (EOF)
@@ -404,19 +406,19 @@ public class PreferencesManager : MonoBehaviour
                 if (currentLine.Contains("Current"))
                 {
                     if (args.Length >= 2)
-                        Current = float.Parse(args[1]);
+                        Current = float.Parse(args[1], CultureInfo.InvariantCulture);
                 }
 
                 if (currentLine.Contains("Frequency"))
                 {
                     if (args.Length >= 2)
-                        Frequency = float.Parse(args[1]);
+                        Frequency = float.Parse(args[1], CultureInfo.InvariantCulture);
                 }
 
                 if (currentLine.Contains("Pulse Width"))
                 {
                     if (args.Length >= 2)
-                        PulseWidth = float.Parse(args[1]);
+                        PulseWidth = float.Parse(args[1], CultureInfo.InvariantCulture);
                 }
             }
             SR.Close();
@@ -436,14 +438,14 @@ public class PreferencesManager : MonoBehaviour
 
         try
         {
-            StreamWriter SW = new StreamWriter(new FileStream(PrefsFile_PathName, FileMode.OpenOrCreate, FileAccess.Write));
+            StreamWriter SW = new StreamWriter(new FileStream(PrefsFile_PathName, FileMode.Create, FileAccess.Write));  //Create empties a longer old file
             SW.BaseStream.Seek(0, SeekOrigin.Begin);
 
             SW.WriteLine("User, " + UserNum.ToString());
             SW.WriteLine("Duration, " + Duration.ToString());
-            SW.WriteLine("Current, " + Current.ToString());
-            SW.WriteLine("Frequency, " + Frequency.ToString());
-            SW.WriteLine("Pulse Width, " + PulseWidth.ToString());
+            SW.WriteLine("Current, " + Current.ToString(CultureInfo.InvariantCulture));  //a dot on any device, the file is split on commas
+            SW.WriteLine("Frequency, " + Frequency.ToString(CultureInfo.InvariantCulture));
+            SW.WriteLine("Pulse Width, " + PulseWidth.ToString(CultureInfo.InvariantCulture));
 
             SW.Flush();
             SW.Close();
@@ -708,7 +710,7 @@ public partial class TreatmentsManager : MonoBehaviour
         {
             TreatmentsFile = new FileStream(TreatmentsFile_PathName, FileMode.Open, FileAccess.Read);
 
-            StreamReader SR = new StreamReader(TreatmentsFile);
+            using StreamReader SR = new StreamReader(TreatmentsFile);  //closed also when a value can't be parsed
             SR.BaseStream.Seek(0, SeekOrigin.Begin);
 
             TreatmentDateList.Clear();
@@ -744,19 +746,19 @@ public partial class TreatmentsManager : MonoBehaviour
                 if (currentLine.Contains("Current"))
                 {
                     if (args.Length >= 2)
-                        CurrentList.Add(float.Parse(args[1]));
+                        CurrentList.Add(float.Parse(args[1], CultureInfo.InvariantCulture));
                 }
 
                 if (currentLine.Contains("Frequency"))
                 {
                     if (args.Length >= 2)
-                        FrequencyList.Add(float.Parse(args[1]));
+                        FrequencyList.Add(float.Parse(args[1], CultureInfo.InvariantCulture));
                 }
 
                 if (currentLine.Contains("Pulse Width"))
                 {
                     if (args.Length >= 2)
-                        PulseWidthList.Add(float.Parse(args[1]));
+                        PulseWidthList.Add(float.Parse(args[1], CultureInfo.InvariantCulture));
                 }
 
                 if (currentLine.Contains("End Treatment Block"))
@@ -784,7 +786,7 @@ public partial class TreatmentsManager : MonoBehaviour
         try
         {
 
-            StreamWriter SW = new StreamWriter(new FileStream(TreatmentsFile_PathName, FileMode.OpenOrCreate, FileAccess.Write));
+            StreamWriter SW = new StreamWriter(new FileStream(TreatmentsFile_PathName, FileMode.Create, FileAccess.Write));  //Create empties a longer old file
             SW.BaseStream.Seek(0, SeekOrigin.Begin);
 
             SW.WriteLine("TreatmentDate, 9/10/2023");

@@ -1,5 +1,6 @@
 // Jobs 11, 12 and 13: the log file and LogFileManager's helpers, Preferences.txt, PatientNNN.txt.
 using System;
+using System.Globalization;
 using System.IO;
 using UnityEngine;
 using Xunit;
@@ -8,6 +9,21 @@ public class FileTests : SceneTest
 {
     string PreferencesPath => Path.Combine(Root, "AppData", "Preferences.txt");
     string TreatmentsPath => Path.Combine(Root, "AppData", "Patient001.txt");
+
+    /// <summary>Runs body on a device whose locale writes decimals with a comma.</summary>
+    static void WithCommaDecimals(Action body)
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            body();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
 
     [Fact]
     public void LogOutWritesTheFileAndTheLogViewThatShowAndHideToggle()
@@ -83,14 +99,19 @@ public class FileTests : SceneTest
     }
 
     [Fact]
-    public void PreferencesAreReadAtStartPastALineWithNoValue()
+    public void PreferencesAreReadAtStartPastALineWithNoValueAndSavedWholeWithDots()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(PreferencesPath));
-        File.WriteAllText(PreferencesPath, "User, 7\nDuration,\nCurrent, 2.5\nFrequency, 120\nPulse Width, 90\n");
-        Load();
-        Seconds(0.2f);
+        File.WriteAllText(PreferencesPath, "User, 7\nDuration,\nCurrent, 2.50\nFrequency, 120.0\nPulse Width, 90.0\n");
+        WithCommaDecimals(() =>
+        {
+            Load();
+            Seconds(0.2f);
+            Type("PreferencesManager.UpdatePreferences");
+        });
         PreferencesManager prefs = Scene.Preferences;
         Assert.Equal((7, 20, 2.5f, 120f, 90f), (prefs.UserNum, prefs.Duration, prefs.Current, prefs.Frequency, prefs.PulseWidth));
+        Assert.Equal(new[] { "User, 7", "Duration, 20", "Current, 2.5", "Frequency, 120", "Pulse Width, 90" }, File.ReadAllLines(PreferencesPath));
     }
 
     [Fact]
@@ -109,8 +130,11 @@ public class FileTests : SceneTest
         string history = "TreatmentDate, 1/2/2026\nTreatmentTime, 9:00 AM\nDuration,\nDuration, 25\nCurrent, 2.5\nFrequency, 120\nPulse Width, 90\nEnd Treatment Block..........\n";
         Directory.CreateDirectory(Path.GetDirectoryName(TreatmentsPath));
         File.WriteAllText(TreatmentsPath, history);
-        Load();
-        Seconds(0.3f);
+        WithCommaDecimals(() =>
+        {
+            Load();
+            Seconds(0.3f);
+        });
         TreatmentsManager treatments = Scene.Treatments;
         Assert.Equal(1, treatments.NumTreatmentsInHistory);
         Assert.Equal(new[] { 25 }, treatments.DurationList);
