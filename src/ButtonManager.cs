@@ -579,9 +579,10 @@ public partial class TreatmentsManager : MonoBehaviour
         byte[] buff = new byte[buffLength];     //big buff, 2048
         int contentLen;
         FileStream fs = fi.OpenRead();
+        Stream strm = null;
         try
         {
-            Stream strm = request.GetRequestStream();
+            strm = request.GetRequestStream();
             contentLen = fs.Read(buff, 0, buffLength);
             while (contentLen != 0)
             {
@@ -595,7 +596,9 @@ public partial class TreatmentsManager : MonoBehaviour
         catch (Exception ex)
         {
             Debug.LogError("Error uploading file: " + ex.Message);
-            return;
+            fs.Close();
+            if (strm != null) { strm.Close(); }
+            throw;  //not uploaded, the caller stops the sync
         }
 
         Debug.Log("Upload successful.");
@@ -627,7 +630,7 @@ public partial class TreatmentsManager : MonoBehaviour
     public void Clicked_PatientTreatmentSync()
     {
 
-        if (PatientTreatmentSync == 0)
+        if (PatientTreatmentSync == 0 || PatientTreatmentSync == 99)  //not running, or done: sync again
         {
             ProgressBar.gameObject.SetActive(true);
 
@@ -964,7 +967,8 @@ public partial class TreatmentsManager : MonoBehaviour
                 try
                 {
                     folders = Directory.GetDirectories(LogFileManager.PathAddress, "*", SearchOption.AllDirectories);
-                    Array.Sort(folders, StringComparer.Ordinal);  //PatientData first, whatever order the file system lists
+                    Array.Sort(folders, StringComparer.Ordinal);  //the same order whatever the file system lists
+                    folders = folders.Prepend(LogFileManager.PathAddress).ToArray();  //folders[0] is the data folder itself, its files are not uploaded
 
                     SetProgressBar(iCurrentFolder + 1, folders.Length);  //add 1 so bar won't complete too early
 
@@ -1044,7 +1048,12 @@ public partial class TreatmentsManager : MonoBehaviour
                             jCurrentFile = 0;
                             iPreCurrentFolder = iCurrentFolder; ; //to save time, only call GetFiles() on new folder
                             iCurrentFolder += 1;
-                            SetProgressBar(iCurrentFolder, folders.Length-1);
+                            if (iCurrentFolder >= folders.Length)
+                            {
+                                PatientTreatmentSync = 99;  //we're done, no subfolders
+                            }
+                            else
+                                SetProgressBar(iCurrentFolder, folders.Length-1);
                         }
                     }
 
@@ -1052,10 +1061,14 @@ public partial class TreatmentsManager : MonoBehaviour
                 catch
                 {
                     LogFileManager.LogOut("TreatmentsManager: Error uploading files!");
+                    Image_PatientTreatmentSync.color = new Color(1f, 0f, 0f);
+
+                    PatientTreatmentSync = 0;  //bail all the way out, restart on next click
+                    Text_PatientTreatmentSync.text = "Error\nUploading\nFiles";
                 }
 
 
-                if (NumFilesUploaded>0)  //we're done
+                if (PatientTreatmentSync == 99)  //we're done
                 {
                     Text_PleaseWait.gameObject.SetActive(false);
 

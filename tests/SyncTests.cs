@@ -40,6 +40,12 @@ public class SyncTests : SceneTest
         File.WriteAllText(Path.Combine(folder, name), text);
     }
 
+    void SessionFile(string folder, string text)
+    {
+        string path = Directory.CreateDirectory(Path.Combine(Root, "PersistentData", folder)).FullName;
+        File.WriteAllText(Path.Combine(path, folder + "_1.txt"), text);
+    }
+
     void AssertSyncShows(Color color, string text)
     {
         Assert.Equal(color, Scene.Treatments.Image_PatientTreatmentSync.color);
@@ -77,7 +83,29 @@ public class SyncTests : SceneTest
     }
 
     [Fact]
-    public void SyncShowsNoInternetAndNoServerInRed()
+    public void SyncWithNoFoldersFinishesAndWithOnlySessionFoldersUploadsThemAll()
+    {
+        int port = FreePort();
+        using (FtpStandIn.Start(ServerRoot, port, Logins))
+        {
+            LoadPointedAt(port);
+            Sync();
+            AssertSyncShows(new Color(0.1f, 0.75f, 0.1f), "Patient\nTreatments\nSynchronized");
+            Assert.Equal((100f, 0), (Scene.Treatments.ProgressBar.BarValue, Scene.Treatments.NumFilesUploaded));
+
+            SessionFile("Patient_12345", "first");
+            SessionFile("Patient_678", "second");
+            LoadPointedAt(port);
+            Sync();
+            AssertSyncShows(new Color(0.1f, 0.75f, 0.1f), "Patient\nTreatments\nSynchronized");
+        }
+        string patients = Path.Combine(ServerRoot, "PatientData");
+        Assert.Equal("first", File.ReadAllText(Path.Combine(patients, "Patient_12345", "Patient_12345_1.txt")));
+        Assert.Equal("second", File.ReadAllText(Path.Combine(patients, "Patient_678", "Patient_678_1.txt")));
+    }
+
+    [Fact]
+    public void SyncShowsNoInternetNoServerAndAFailedUploadInRed()
     {
         LoadPointedAt(FreePort());
         Application.internetReachability = NetworkReachability.NotReachable;
@@ -87,6 +115,18 @@ public class SyncTests : SceneTest
         Application.internetReachability = NetworkReachability.ReachableViaLocalAreaNetwork;
         Sync();
         AssertSyncShows(new Color(1f, 0f, 0f), "Error\nCreating\nFolder");
+
+        PatientFile("12-345", "a.txt", "a");
+        PatientFile("99-999", "b.txt", "b");
+        Directory.CreateDirectory(Path.Combine(ServerRoot, "PatientData", "99-999", "b.txt"));  // b.txt can't be stored over a folder
+        int port = FreePort();
+        using (FtpStandIn.Start(ServerRoot, port, Logins))
+        {
+            LoadPointedAt(port);
+            Sync();
+        }
+        AssertSyncShows(new Color(1f, 0f, 0f), "Error\nUploading\nFiles");
+        Assert.Equal(1, Scene.Treatments.NumFilesUploaded);
     }
 
     [Fact]
