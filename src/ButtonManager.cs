@@ -161,7 +161,7 @@ public class LogFileManager : MonoBehaviour
                 if (Application.platform == RuntimePlatform.OSXPlayer)
                 {
                     PathAddress = Application.dataPath + "/";
-                    LogFile_PathName = Application.dataPath + "Log.txt";
+                    LogFile_PathName = PathAddress + "Log.txt";
                 }
 
 

@@ -1407,8 +1407,8 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             Sequence_DEVICE_WAIT_FOR_FIRMWARE();
         }
         // The date handler jumps to REQUEST_SETTING_VALUES, which sends the settings request and
-        // advances to WAIT_FOR_SETTING_VALUES. The settings check further down then runs in this
-        // same call with the date string.
+        // advances to WAIT_FOR_SETTING_VALUES. The settings check below is an else, so it waits for
+        // the next line, the settings reply, rather than taking the date string.
         if (Sequence == (int)SequenceOfEvents.DEVICE_WAIT_FOR_DATE)
         {
             Debug.Log("DEVICE_WAIT_FOR_DATE Response: " + str);
@@ -1416,7 +1416,7 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             CurrentDeviceDate = str;
             Sequence_DEVICE_WAIT_FOR_DATE();
         }
-        if (Sequence == (int)SequenceOfEvents.DEVICE_WAIT_FOR_SETTING_VALUES)
+        else if (Sequence == (int)SequenceOfEvents.DEVICE_WAIT_FOR_SETTING_VALUES)
         {
             Debug.Log("Sequence_DEVICE_WAIT_SETTING_VALUES Response: " + str);
             ResponseString = str;
@@ -1594,6 +1594,11 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             Debug.Log("error finding gameobject: " + str + " , may not be active");
             LogFileManager.LogOut("error finding gameobject: " + str + " , may not be active");
         }
+        if (InputField_go == null) // Find returns null, rather than throwing, for an inactive or misnamed object
+        {
+            LogFileManager.LogOut("error finding gameobject: " + str + " , may not be active");
+            return;
+        }
 
         InputField InputFieldToSet = InputField_go.GetComponent<InputField>();
         Text textText = InputFieldToSet.GetComponent<Text>();
@@ -1625,8 +1630,8 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             }
             else
             {
-                // Parsing can overflow Int32 when more than ten digits are entered.
-                myInt = Int32.Parse(temp);
+                // More digits than an Int32 holds are treated as no entry.
+                if (Int32.TryParse(temp, out myInt) == false) { InputNullValuesErrorFlag = true; }
             }
         }
         else
@@ -1634,7 +1639,7 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             foreach (var ch in str2)
             {
                 // Digits and dots are kept. Two or more dots, such as "1.2.3", leave a string that
-                // float.Parse rejects.
+                // float.TryParse rejects, and it is treated as no entry.
                 if ((ch >= '0' && ch <= '9') || ch == '.') temp += ch;
             }
             if (temp == "")
@@ -1643,12 +1648,12 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             }
             else
             {
-                myFloat = float.Parse(temp);
+                if (float.TryParse(temp, out myFloat) == false) { InputNullValuesErrorFlag = true; }
             }
         }
 
-        // An empty entry leaves the field text untouched, and each field block below then restores
-        // its own stored value.
+        // An empty or unreadable entry leaves the field text untouched, and each field block below
+        // then restores its own stored value.
         if (InputNullValuesErrorFlag == false) { InputFieldToSet.text = temp; }
 
         InputFieldToSet.selectionColor = new Color32(245, 245, 245, 255);
