@@ -502,7 +502,7 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
         }
         Text_PatientID.text = "";
         PatientID_Placeholder.gameObject.SetActive(true);
-        CurrentDevicelistNumberToTry = 0; Sequence = 0;
+        CurrentDevicelistNumberToTry = 0; Sequence = (int)SequenceOfEvents.DISCONNECTED;
         WaitingForSequenceResponse = 0;
         CurrentlyWaitingForResponse = ResponseReceived = false;
         CurrentDeviceName = "";
@@ -529,7 +529,7 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
         LogFileManager.LogOut("DeviceNotFound()");
         StatusCrawl_AddText("Cycling through devices");
         CurrentDevicelistNumberToTry++;
-        Sequence = 1; // Continue 
+        Sequence = (int)SequenceOfEvents.DEVICE_LIST_SEARCH; // Continue 
         WaitingForSequenceResponse = 0;
         CurrentlyWaitingForResponse = ResponseReceived = false;
         CurrentDeviceName = "";
@@ -679,21 +679,21 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
         {
             LogFileManager.LogOut("Sequence_DEVICE_EARSTIM_FOUND(), serialPort = null");
             ResetVariablesForDisconnectOrStopMode();
-            Sequence = 0;
+            Sequence = (int)SequenceOfEvents.DISCONNECTED;
             return;
         }
         if (serialPort == null)
         {
             LogFileManager.LogOut("Sequence_DEVICE_EARSTIM_FOUND(), serialPort = null");
             ResetVariablesForDisconnectOrStopMode();
-            Sequence = 0;
+            Sequence = (int)SequenceOfEvents.DISCONNECTED;
             return;
         }
         if (serialPort.Flag_DeviceDisconnected == true)
         {
             LogFileManager.LogOut("Sequence_DEVICE_EARSTIM_FOUND(), serialPort.Flag_DeviceDisconnected == true");
             ResetVariablesForDisconnectOrStopMode();
-            Sequence = 0;
+            Sequence = (int)SequenceOfEvents.DISCONNECTED;
             return;
         }
         Sequence_IncrementToNextFunction();
@@ -705,14 +705,14 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
         {
             LogFileManager.LogOut("Sequence_DEVICE_CONNECTED(), serialPort = null");
             ResetVariablesForDisconnectOrStopMode();
-            Sequence = 0;
+            Sequence = (int)SequenceOfEvents.DISCONNECTED;
             return;
         }
         if (serialPort == null)
         {
             LogFileManager.LogOut("Sequence_DEVICE_CONNECTED(), serialPort = null");
             ResetVariablesForDisconnectOrStopMode();
-            Sequence = 0;
+            Sequence = (int)SequenceOfEvents.DISCONNECTED;
             Sequence_DEVICE_LIST_SEARCH();
             return;
         }
@@ -720,7 +720,7 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
         {
             LogFileManager.LogOut("Sequence_DEVICE_CONNECTED(), serialPort.Flag_DeviceDisconnected == true");
             ResetVariablesForDisconnectOrStopMode();
-            Sequence = 0;
+            Sequence = (int)SequenceOfEvents.DISCONNECTED;
             return;
         }
         LogFileManager.LogOut("Sequence_DEVICE_CONNECTED()");
@@ -1264,7 +1264,7 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             {
                 case (int)SequenceOfEvents.DISCONNECTED:
                     // Resets to the first list entry and moves to DEVICE_LIST_SEARCH (1).
-                    CurrentDevicelistNumberToTry = 0; PreSequence = 0; Sequence = 1;
+                    CurrentDevicelistNumberToTry = 0; PreSequence = 0; Sequence = (int)SequenceOfEvents.DEVICE_LIST_SEARCH;
                     break;
                 case (int)SequenceOfEvents.DEVICE_LIST_SEARCH:
                     Sequence_DEVICE_LIST_SEARCH();
