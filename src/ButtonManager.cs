@@ -291,9 +291,7 @@ public class LogFileManager : MonoBehaviour
         LoadFilename = LoadFilename + "PatientData/" +  sCurrentlySelectedPatientID;
 
 
-        string LoadFilename_copy = sCurrentlySelectedPatientID;
-
-        LoadFilename = LoadFilename + "/" + "Photo_" + LoadFilename_copy + ".jpg";
+        LoadFilename = LoadFilename + "/" + "Photo_" + sCurrentlySelectedPatientID + ".jpg";
 
 
 

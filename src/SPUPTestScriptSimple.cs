@@ -428,8 +428,7 @@ LogFileManager.LogOut("ResetVariablesForDisconnectOrStopMode()");
         // The year 2000 value is the "not started" marker that LateUpdate checks for to re-seed
         // the elapsed counters.
         TimeSpanDuration = new TimeSpan(0, 0, 0);
-        DateTime temp = new DateTime(2000, 1, 1, 1, 1, 1);
-        ProgressBarDurationDateTime = temp;
+        ProgressBarDurationDateTime = new DateTime(2000, 1, 1, 1, 1, 1);
         ProgressBar.BarValue = 0;
         ProgressBarPercentage = 0;
         // The patient, field and container state below is only cleared when the device is not both
@@ -1218,7 +1217,7 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
             TimeSpan increment = TimeSpan.FromSeconds(Time.deltaTime);
             TimeSpanDuration = TimeSpanDuration + increment;
             TotalMillisecondsDuration = TotalMillisecondsDuration + increment.TotalMilliseconds;
-            TimeSpan startTime = TimeSpan.Parse ( ProgressBarStartDateTime.TimeOfDay.ToString() );
+            TimeSpan startTime = ProgressBarStartDateTime.TimeOfDay;
             TimeSpan oneDay = new TimeSpan(24, 0, 0);
             double dayInMilliseconds = oneDay.TotalMilliseconds;
 
@@ -1603,7 +1602,7 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
         InputField InputFieldToSet = InputField_go.GetComponent<InputField>();
         Text textText = InputFieldToSet.GetComponent<Text>();
 
-        string str2 = InputFieldToSet.text.ToString(); // entered by user
+        string str2 = InputFieldToSet.text; // entered by user
 
         int myInt = 0;
         float myFloat = 0.0f;
@@ -1819,8 +1818,7 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
 
         string tempStr = InputFieldToSet.text;
         string temp = "";
-        string tempNull = tempStr;
-        foreach (var ch in tempNull)
+        foreach (var ch in tempStr)
         {
             if ((ch >= '0' && ch <= '9') || ch == '.') temp += ch;
         }
@@ -1878,8 +1876,7 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
 
         string tempStr = InputFieldToSet.text;
         string temp = "";
-        string tempNull = tempStr;
-        foreach (var ch in tempNull)
+        foreach (var ch in tempStr)
         {
             if ((ch >= '0' && ch <= '9') || ch == '.') temp += ch;
         }
