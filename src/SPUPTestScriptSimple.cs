@@ -1223,10 +1223,10 @@ LogFileManager.LogOut("Wait for response: Sync DateTime");
 
             // This value is computed here but nothing below reads it. Display and percentage both
             // use TotalMillisecondsDuration.
-            double NetTotalMillisecondssEllapsed = TotalMillisecondsDuration - startTime.TotalMilliseconds;
-            if (NetTotalMillisecondssEllapsed < 0)
+            double NetTotalMillisecondsElapsed = TotalMillisecondsDuration - startTime.TotalMilliseconds;
+            if (NetTotalMillisecondsElapsed < 0)
             {
-                NetTotalMillisecondssEllapsed = NetTotalMillisecondssEllapsed + dayInMilliseconds;
+                NetTotalMillisecondsElapsed = NetTotalMillisecondsElapsed + dayInMilliseconds;
             }
 
             TimeSpan elapsedTime = TimeSpan.FromMilliseconds(TotalMillisecondsDuration);
